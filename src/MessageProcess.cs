@@ -3564,4 +3564,11 @@ namespace client_tordenex
 
     public delegate int PrintTypesetting_Handler(Graphics page, JObject args, bool is_prepare);
     public delegate int PrintTypesettingExt_Handler(PageSettings pageSetting, Graphics page, JObject args, bool is_prepare);
+    public delegate void ShowInfo_Handler(string key, string message);
+    public delegate bool ShowPrintPreview_Handler(PrintDocument document);
+    public delegate void ShakePrintPreview_Handler();
+    public delegate void IssueRFCard_Handler(string cardData);
+    public delegate void SocketError_Handler(SocketError err);
+    public delegate void LoginSuccess_Handler(string token);
+    public delegate void UserOffline_Handler(string ip, string time);
 }
