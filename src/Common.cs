@@ -7,6 +7,7 @@ namespace uclbrt
     public static class Common
     {
         private static readonly object _log_lock = new object();
+        private static readonly object _config_lock = new object();
 
         private static string ConfigPath
         {
@@ -31,16 +32,22 @@ namespace uclbrt
         //读取配置，未保存过时返回 null
         public static Config LoadConfig()
         {
-            if (!File.Exists(ConfigPath))
+            lock (_config_lock)
             {
-                return null;
+                if (!File.Exists(ConfigPath))
+                {
+                    return null;
+                }
+                return JsonConvert.DeserializeObject<Config>(File.ReadAllText(ConfigPath));
             }
-            return JsonConvert.DeserializeObject<Config>(File.ReadAllText(ConfigPath));
         }
 
         public static void SaveConfig(Config config)
         {
-            File.WriteAllText(ConfigPath, JsonConvert.SerializeObject(config, Formatting.Indented));
+            lock (_config_lock)
+            {
+                File.WriteAllText(ConfigPath, JsonConvert.SerializeObject(config, Formatting.Indented));
+            }
         }
     }
 }

@@ -107,19 +107,19 @@ namespace client_tordenex
             // 
             this.lbl_status.Location = new System.Drawing.Point(12, 142);
             this.lbl_status.Name = "lbl_status";
-            this.lbl_status.Size = new System.Drawing.Size(318, 23);
+            this.lbl_status.Size = new System.Drawing.Size(318, 40);
             this.lbl_status.Text = "未登录";
             // 
             // lbl_accounts
             // 
-            this.lbl_accounts.Location = new System.Drawing.Point(12, 170);
+            this.lbl_accounts.Location = new System.Drawing.Point(12, 185);
             this.lbl_accounts.Name = "lbl_accounts";
             this.lbl_accounts.Size = new System.Drawing.Size(318, 20);
             this.lbl_accounts.Text = "登录过的账号";
             // 
             // list_accounts
             // 
-            this.list_accounts.Location = new System.Drawing.Point(12, 192);
+            this.list_accounts.Location = new System.Drawing.Point(12, 207);
             this.list_accounts.Name = "list_accounts";
             this.list_accounts.SelectedIndexChanged += new System.EventHandler(this.list_accounts_SelectedIndexChanged);
             this.list_accounts.Size = new System.Drawing.Size(318, 152);
@@ -127,7 +127,7 @@ namespace client_tordenex
             // 
             // lbl_info
             // 
-            this.lbl_info.Location = new System.Drawing.Point(12, 350);
+            this.lbl_info.Location = new System.Drawing.Point(12, 365);
             this.lbl_info.Name = "lbl_info";
             this.lbl_info.Size = new System.Drawing.Size(318, 40);
             this.lbl_info.Text = "";
@@ -135,7 +135,7 @@ namespace client_tordenex
             // MainForm
             // 
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
-            this.ClientSize = new System.Drawing.Size(342, 400);
+            this.ClientSize = new System.Drawing.Size(342, 415);
             this.Controls.Add(this.lbl_area);
             this.Controls.Add(this.txt_area);
             this.Controls.Add(this.lbl_username);

@@ -16,6 +16,8 @@ namespace client_tordenex
         {
             InitializeComponent();
             ApplayResource();
+            //没有配置时保存默认配置
+            Common.SaveConfig(LoadConfig());
             ShowAccounts();
 
             SocketHelp socket = SocketHelp.Instance;

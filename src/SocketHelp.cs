@@ -76,14 +76,14 @@ namespace client_tordenex
             try
             {
                 //DNS
-                IPAddress ip = System.Net.Dns.GetHostAddresses("client.service.example").FirstOrDefault();
+                IPAddress ip = System.Net.Dns.GetHostAddresses(Properties.Settings.Default.Server).FirstOrDefault();
 
                 Common.LogWrite("connect to server: " + ip.ToString(),true);
 
                 //Socket
                 _sc = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 _sc.SendTimeout = 10000;
-                _sc.Connect(new IPEndPoint(ip, int.Parse("9911")));
+                _sc.Connect(new IPEndPoint(ip, Properties.Settings.Default.Port));
             }
             catch
             {
