@@ -86,6 +86,103 @@ namespace client_tordenex
             _cancel = false;
 
             _process_waiter = new AutoResetEvent(false);
+
+            new Thread(Process) { IsBackground = true }.Start();
+        }
+
+        //任务队列：有新任务时依次执行当前用户未处理的任务，成功为 1，失败或异常为 2
+        private void Process()
+        {
+            while (true)
+            {
+                _process_waiter.WaitOne();
+                while (true)
+                {
+                    SQLiteCommand command = new SQLiteCommand("select id, cmd, args from msg where user_identity=@user_identity and status=0 order by id limit 1", _conn);
+                    command.Parameters.Add("user_identity", DbType.String).Value = _user_identity ?? "";
+                    long id;
+                    string cmd, args;
+                    using (DbDataReader dr = command.ExecuteReader())
+                    {
+                        if (!dr.Read())
+                        {
+                            break;
+                        }
+                        id = Convert.ToInt64(dr["id"]);
+                        cmd = dr["cmd"].ToString();
+                        args = dr["args"].ToString();
+                    }
+
+                    int status = 2;
+                    string info = "";
+                    try
+                    {
+                        status = Run(cmd, JObject.Parse(args)) ? 1 : 2;
+                    }
+                    catch (Exception e)
+                    {
+                        Common.Debug(e.ToString());
+                        info = e.Message;
+                    }
+
+                    command = new SQLiteCommand("update msg set status=@status, info=@info where id=@id", _conn);
+                    command.Parameters.Add("status", DbType.Int32).Value = status;
+                    command.Parameters.Add("info", DbType.String).Value = info;
+                    command.Parameters.Add("id", DbType.Int64).Value = id;
+                    command.ExecuteNonQuery();
+                }
+            }
+        }
+
+        private bool Run(string cmd, JObject args)
+        {
+            switch (cmd)
+            {
+                case "print_tordenex_order_x58":
+                    return print_x58(print_tordenex_order_x58, args, cmd);
+                case "print_tordenex_order_a4":
+                    return print_a4(print_tordenex_order_a4, args, cmd);
+                case "print_tordenex_order_x80":
+                    return print_x80(print_tordenex_order_x80, args, cmd);
+                case "print_tordenex_order_241x93":
+                    return print_241x93(print_tordenex_order_241x93, args, cmd);
+                case "print_tordenex_order_241x140":
+                    return print_241x140(print_tordenex_order_241x140, args, cmd);
+                case "print_tordenex_order_241x280":
+                    return print_241x280(print_tordenex_order_241x280, args, cmd);
+                case "print_tordenex_qrcode":
+                    return print_x58(print_tordenex_qrcode, args, cmd);
+                case "print_qrmaster_room":
+                    return print_x58(print_qrmaster_room, args, cmd);
+                case "print_qrmaster_master":
+                    return print_x58(print_qrmaster_master, args, cmd);
+                case "issue_rfcard_t57m1":
+                    return issue_rfcard_t57m1(cardData => _t57m1.WriteCard57M1(cardData), args);
+                case "issue_rfcard_qrm1":
+                    return issue_rfcard_qrm1(cardData => _qrm1.WriteCardQRM1(cardData), args);
+                case "issue_bluetooth_card":
+                    return issue_bluetooth_card(args);
+                case "read_btcard":
+                    return read_btcard(args);
+                case "clear_btcard":
+                    return clear_btcard(args);
+                case "read_rfcard_t57m1":
+                    return read_rfcard_t57m1(args);
+                case "clear_rfcard_t57m1":
+                    return clear_rfcard_t57m1();
+                case "read_rfcard_qrm1":
+                    return read_rfcard_qrm1(args);
+                case "clear_rfcard_qrm1":
+                    return clear_rfcard_qrm1();
+                case "police_init":
+                    return police_init(args);
+                case "police_set_guestinfo":
+                    return police_set_guestinfo(args);
+                case "read_idcard":
+                    return read_idcard(args);
+                default:
+                    return false;
+            }
         }
 
         public void Save(JObject msg)
@@ -3029,6 +3126,7 @@ namespace client_tordenex
                 if (rel.Length > 0)
                 {
                     jmsg["error"] = false;
+                    ret = true;
                     jmsg["dbPath"] = rel + "police.dat";
                     jmsg["imgPath"] = rel + "pic\\";
                 }
@@ -3320,6 +3418,7 @@ namespace client_tordenex
                                     _conn.Close();
 
                                     jmsg["error"] = false;
+                                    ret = true;
                                 }
                             }
                         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Data.SQLite;
 using System.Diagnostics;
 using System.Reflection;
 using System.Threading;
@@ -104,6 +105,43 @@ namespace client_tordenex.Tests
             Login("demo", "secret");
             WaitStatus(string.Format(Lang.GetString("status_logged"), "demo"));
             Next("police_readied");
+        }
+
+        public void EnsureLoggedIn()
+        {
+            if (Status != string.Format(Lang.GetString("status_logged"), "demo"))
+            {
+                LoginAndWait();
+            }
+        }
+
+        public static object Query(string sql)
+        {
+            using (SQLiteConnection conn = new SQLiteConnection("Data Source=message.sqlite;Version=3;"))
+            {
+                conn.Open();
+                return new SQLiteCommand(sql, conn).ExecuteScalar();
+            }
+        }
+
+        // Pushes a command through the server and waits until the worker has marked its row; returns the status.
+        public long Run(string cmd, string args)
+        {
+            EnsureLoggedIn();
+            string line;
+            while (Received.TryTake(out line))
+            {
+            }
+            long last = Convert.ToInt64(Query("select ifnull(max(id), 0) from msg"));
+            Server.Push("{\"cmd\":\"" + cmd + "\",\"args\":" + args + "}");
+            long status = 0;
+            WaitFor(() => (status = Convert.ToInt64(Query("select ifnull(max(status), 0) from msg where id > " + last))) != 0);
+            return status;
+        }
+
+        public string Info
+        {
+            get { return Ui(() => Field<Label>("lbl_info").Text); }
         }
 
         public void Logout()

@@ -14,6 +14,7 @@ namespace client_tordenex.Tests
         public LoginTests(ClientFixture client)
         {
             _client = client;
+            _client.Logout();
         }
 
         private void SelectAccount(int index)
