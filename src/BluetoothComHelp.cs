@@ -79,8 +79,9 @@ namespace client_tordenex
                     return true;
                 }
             }
-            // A different MAC or a dropped link closes the port without sending AT+DISCON.
-            CloseCom(false);
+            // A different MAC or a dropped link closes the port, sending AT+DISCON first when the
+            // link is Bluetooth.
+            CloseCom();
             _connectedStatus = false;
 
             Common.Debug("LastSerialName: " + conf.LastSerialName);

@@ -36,6 +36,8 @@ namespace RJCP.IO.Ports
         };
 
         private int _fd = -1;
+        private volatile bool _closing;
+        private Thread _reader;
         private int _baud_rate = 115200;
         private readonly Queue<byte> _received = new Queue<byte>();
 
@@ -51,7 +53,7 @@ namespace RJCP.IO.Ports
         public StopBits StopBits { get; set; }
         public Parity Parity { get; set; }
         public int WriteTimeout { get; set; }
-        public bool IsOpen { get { return _fd >= 0; } }
+        public bool IsOpen { get { return _fd >= 0 && !_closing; } }
 
         public int BaudRate
         {
@@ -79,14 +81,18 @@ namespace RJCP.IO.Ports
             _fd = fd;
             if (!SetRaw())
             {
-                Close();
+                close(fd);
+                _fd = -1;
                 throw new System.IO.IOException(PortName + " is not a terminal");
             }
-            new Thread(ReadLoop) { IsBackground = true }.Start(fd);
+            _closing = false;
+            _reader = new Thread(ReadLoop) { IsBackground = true };
+            _reader.Start();
         }
 
         // Raw mode, the baud rate, and reads that return after 0.1 s without data, so that the
-        // reading thread sees a close.
+        // reading thread sees a close. Only that thread closes the descriptor, so that no read
+        // reaches a port opened later under the same number.
         private bool SetRaw()
         {
             byte[] termios = new byte[60];
@@ -102,12 +108,12 @@ namespace RJCP.IO.Ports
             return tcsetattr(_fd, 0, termios) == 0;
         }
 
-        private void ReadLoop(object fd)
+        private void ReadLoop()
         {
             byte[] buffer = new byte[4096];
-            while (_fd == (int)fd)
+            while (!_closing)
             {
-                int n = (int)read((int)fd, buffer, (IntPtr)buffer.Length);
+                int n = (int)read(_fd, buffer, (IntPtr)buffer.Length);
                 if (n < 0)
                 {
                     break;
@@ -125,6 +131,8 @@ namespace RJCP.IO.Ports
                 }
                 DataReceived?.Invoke(this, new SerialDataReceivedEventArgs());
             }
+            close(_fd);
+            _fd = -1;
         }
 
         public int Read(byte[] buffer, int offset, int count)
@@ -162,11 +170,10 @@ namespace RJCP.IO.Ports
 
         public void Close()
         {
-            int fd = _fd;
-            _fd = -1;
-            if (fd >= 0)
+            _closing = true;
+            if (_reader != null && Thread.CurrentThread != _reader)
             {
-                close(fd);
+                _reader.Join();
             }
         }
 

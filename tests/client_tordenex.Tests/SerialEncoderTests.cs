@@ -1,0 +1,133 @@
+using System;
+using Newtonsoft.Json.Linq;
+using uclbrt;
+using Xunit;
+
+namespace client_tordenex.Tests
+{
+    [Collection("client")]
+    public class SerialEncoderTests
+    {
+        private const int Port = 7;
+        private readonly ClientFixture _client;
+
+        public SerialEncoderTests(ClientFixture client)
+        {
+            _client = client;
+        }
+
+        // An encoder whose answers to framed requests come with a wrong checksum, or not at all.
+        private class FaultyEncoder : SerialEncoder.SerialEncoder
+        {
+            private readonly bool _silent;
+
+            public FaultyEncoder(bool silent, string encoder) : base(Port, false, new[] { encoder })
+            {
+                _silent = silent;
+            }
+
+            protected override void Answer(string text)
+            {
+                bool frame = text[0] == '\u00FA' || text[0] == '\u00BB';
+                if (frame && _silent)
+                {
+                    return;
+                }
+                base.Answer(frame ? text.Substring(0, text.Length - 1) + (char)(text[text.Length - 1] ^ 0xFF) : text);
+            }
+        }
+
+        private static SerialEncoder.SerialEncoder Start(SerialEncoder.SerialEncoder encoder)
+        {
+            encoder.Start();
+            return encoder;
+        }
+
+        private JObject Report(string cmd)
+        {
+            return (JObject)JObject.Parse(_client.Next(cmd))["args"];
+        }
+
+        private string Issue(string mac, string card)
+        {
+            return "{mac:'" + mac + "',readCommand:'01',cardData:'02" + card + "',verifyWriteCmd:'04',serialNum:'B1',hotelId:'7',userRoomId:'101'}";
+        }
+
+        [Fact]
+        public void WiredEncoderIssuesReadsAndClearsACard()
+        {
+            var encoder = Start(new SerialEncoder.SerialEncoder(Port, false, new[] { "A1B2C3D4E5F6=00112233445566778899" }));
+            try
+            {
+                Assert.Equal(1, _client.Run("issue_bluetooth_card", Issue("A1B2C3D4E5F6", "CAFEBABE0102030405060708090A0B0C")));
+                JObject report = Report("report_issue_bluetooth");
+                Assert.Equal("00112233445566778899", (string)report["oldCardData"]);
+                Assert.Equal("CAFEBABE", (string)report["verifyData"]);
+                Assert.Equal("CAFEBABE0102030405060708090A0B0C", (string)report["cardData"]);
+
+                Assert.Equal(1, _client.Run("read_btcard", "{webId:'r1',isCancel:false,mac:'A1B2C3D4E5F6',deviceCommand:'01',verifyReadCmd:'04'}"));
+                report = Report("report_read_card");
+                Assert.Equal("CAFEBABE0102030405060708090A0B0C", (string)report["cardData"]);
+                Assert.Equal("CAFEBABE", (string)report["verifyData"]);
+
+                Assert.Equal(1, _client.Run("clear_btcard", "{mac:'A1B2C3D4E5F6',deviceCommand:'03'}"));
+                Assert.Equal(new byte[16], encoder.Cards[0]);
+                Assert.Equal(Lang.GetString("clear_card_success") + " ", _client.Info);
+            }
+            finally
+            {
+                encoder.Stop();
+            }
+        }
+
+        [Fact]
+        public void BridgeWritesEachCardOnItsOwnEncoder()
+        {
+            var bridge = Start(new SerialEncoder.SerialEncoder(Port, true, new[] { "111111111111=0102030405060708", "222222222222=1112131415161718" }));
+            try
+            {
+                Assert.Equal(1, _client.Run("issue_bluetooth_card", Issue("111111111111", "AAAAAAAA01")));
+                Assert.Equal(1, _client.Run("issue_bluetooth_card", Issue("222222222222", "BBBBBBBB02")));
+                Assert.Equal("AAAAAAAA01", BitConverter.ToString(bridge.Cards[0]).Replace("-", ""));
+                Assert.Equal("BBBBBBBB02", BitConverter.ToString(bridge.Cards[1]).Replace("-", ""));
+            }
+            finally
+            {
+                bridge.Stop();
+            }
+        }
+
+        [Fact]
+        public void EncoderErrorsFailTheJobAndSayWhy()
+        {
+            string read = "{webId:'r2',isCancel:false,mac:'0A0B0C0D0E0F',deviceCommand:'01',verifyReadCmd:'04'}";
+            var encoder = Start(new SerialEncoder.SerialEncoder(Port, false, new[] { "0A0B0C0D0E0F=0102" }));
+            try
+            {
+                Assert.Equal(2, _client.Run("read_btcard", read.Replace("deviceCommand:'01'", "deviceCommand:'09'")));
+                Assert.Equal(Lang.GetString("sender_read_error") + " 0x0F", _client.Info);
+                Assert.Equal(2, _client.Run("read_btcard", read.Replace("0A0B0C0D0E0F", "999999999999")));
+                Assert.True((bool)Report("report_read_card")["error"]);
+                Assert.Equal(Lang.GetString("sender_connect_error") + " ", _client.Info);
+            }
+            finally
+            {
+                encoder.Stop();
+            }
+
+            foreach (bool silent in new[] { false, true })
+            {
+                encoder = Start(new FaultyEncoder(silent, (silent ? "1A0B0C0D0E0F" : "2A0B0C0D0E0F") + "=0102"));
+                try
+                {
+                    Assert.Equal(2, _client.Run("read_btcard", read.Replace("0A0B", silent ? "1A0B" : "2A0B")));
+                    Assert.Equal(Lang.GetString("sender_read_error") + (silent ? " Timeout or exception" : " Package check error"), _client.Info);
+                }
+                finally
+                {
+                    encoder.Stop();
+                }
+            }
+        }
+    }
+}
