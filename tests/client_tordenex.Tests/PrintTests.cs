@@ -1,5 +1,6 @@
 using System.Drawing;
 using Newtonsoft.Json.Linq;
+using uclbrt;
 using Xunit;
 
 namespace client_tordenex.Tests
@@ -28,6 +29,24 @@ namespace client_tordenex.Tests
                 // The finder pattern's corner is dark; left of the code the page stays white.
                 Assert.Equal(Color.Black.ToArgb(), page.GetPixel(qrLeft + 2, 72 + 2).ToArgb());
                 Assert.Equal(Color.White.ToArgb(), page.GetPixel(qrLeft - 4, 72 + 2).ToArgb());
+            }
+        }
+
+        // The culture names MessageProcess.setWebLang switches to.
+        [Fact]
+        public void LabelsComeInTheLanguageSet()
+        {
+            try
+            {
+                foreach (var lang in new[] { new[] { "zh-CN", "房间" }, new[] { "zh-TW", "房間" }, new[] { "en-US", "Room" }, new[] { "ja-JP", "部屋" } })
+                {
+                    Lang.SetLang(lang[0]);
+                    Assert.Equal(lang[1], Lang.GetString("print_tordenex_room_room_name"));
+                }
+            }
+            finally
+            {
+                Lang.SetLang("zh-CN");
             }
         }
     }
