@@ -55,6 +55,8 @@ namespace client_tordenex
 
         private void btn_print_Click(object sender, EventArgs e)
         {
+            // Mono's preview leaves its own controller on the document; print through the default one.
+            this.print_content.Document.PrintController = new PrintControllerWithStatusDialog(new StandardPrintController());
             this.print_content.Document.Print();
             this.DialogResult = DialogResult.OK;
             Close();
