@@ -135,7 +135,8 @@ namespace client_tordenex.Tests
             long last = Convert.ToInt64(Query("select ifnull(max(id), 0) from msg"));
             Server.Push("{\"cmd\":\"" + cmd + "\",\"args\":" + args + "}");
             long status = 0;
-            WaitFor(() => (status = Convert.ToInt64(Query("select ifnull(max(status), 0) from msg where id > " + last))) != 0);
+            // Serial jobs probe every serial port the machine lists, a second or two each.
+            WaitFor(() => (status = Convert.ToInt64(Query("select ifnull(max(status), 0) from msg where id > " + last))) != 0, 60000);
             return status;
         }
 
