@@ -385,7 +385,9 @@ namespace client_tordenex
                 Common.Debug("Receive(hex): " + BitConverter.ToString(chars).Replace("-", ""));
             }
 
-            if (string.IsNullOrEmpty(data))
+            // An empty piece lies between two CR LF in a row; only a card reply takes it, as part
+            // of its binary packet.
+            if (string.IsNullOrEmpty(data) && this._command != "SEND_CARD_STRING" && this._command != "READ_CARD_STRING" && this._command != "READ_CARD_RECORD")
             {
                 return;
             }

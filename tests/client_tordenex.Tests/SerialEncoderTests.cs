@@ -56,22 +56,22 @@ namespace client_tordenex.Tests
         [Fact]
         public void WiredEncoderIssuesReadsAndClearsACard()
         {
-            var encoder = Start(new SerialEncoder.SerialEncoder(Port, false, new[] { "A1B2C3D4E5F6=00112233445566778899" }));
+            var encoder = Start(new SerialEncoder.SerialEncoder(Port, false, new[] { "A1B2C3D4E5F6=0D0A0D0A11220D0A33" }));
             try
             {
-                Assert.Equal(1, _client.Run("issue_bluetooth_card", Issue("A1B2C3D4E5F6", "CAFEBABE0102030405060708090A0B0C")));
+                Assert.Equal(1, _client.Run("issue_bluetooth_card", Issue("A1B2C3D4E5F6", "CAFEBABE0D0A0D0A0102030405")));
                 JObject report = Report("report_issue_bluetooth");
-                Assert.Equal("00112233445566778899", (string)report["oldCardData"]);
+                Assert.Equal("0D0A0D0A11220D0A33", (string)report["oldCardData"]);
                 Assert.Equal("CAFEBABE", (string)report["verifyData"]);
-                Assert.Equal("CAFEBABE0102030405060708090A0B0C", (string)report["cardData"]);
+                Assert.Equal("CAFEBABE0D0A0D0A0102030405", (string)report["cardData"]);
 
                 Assert.Equal(1, _client.Run("read_btcard", "{webId:'r1',isCancel:false,mac:'A1B2C3D4E5F6',deviceCommand:'01',verifyReadCmd:'04'}"));
                 report = Report("report_read_card");
-                Assert.Equal("CAFEBABE0102030405060708090A0B0C", (string)report["cardData"]);
+                Assert.Equal("CAFEBABE0D0A0D0A0102030405", (string)report["cardData"]);
                 Assert.Equal("CAFEBABE", (string)report["verifyData"]);
 
                 Assert.Equal(1, _client.Run("clear_btcard", "{mac:'A1B2C3D4E5F6',deviceCommand:'03'}"));
-                Assert.Equal(new byte[16], encoder.Cards[0]);
+                Assert.Equal(new byte[13], encoder.Cards[0]);
                 Assert.Equal(Lang.GetString("clear_card_success") + " ", _client.Info);
             }
             finally
