@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Drawing.Printing;
 using Newtonsoft.Json.Linq;
 using uclbrt;
 using Xunit;
@@ -29,6 +30,45 @@ namespace client_tordenex.Tests
                 // The finder pattern's corner is dark; left of the code the page stays white.
                 Assert.Equal(Color.Black.ToArgb(), page.GetPixel(qrLeft + 2, 72 + 2).ToArgb());
                 Assert.Equal(Color.White.ToArgb(), page.GetPixel(qrLeft - 4, 72 + 2).ToArgb());
+            }
+        }
+
+        // The order typesettings: one more room gives a taller page. x58 and A4 measure first
+        // (is_prepare) and draw that height; x80 and 241x measure by drawing, on the paper their
+        // print method sets (Mono leaves PrintableArea empty, so only the height is checked).
+        [Theory]
+        [InlineData("print_tordenex_order_x58", 0, 0)]
+        [InlineData("print_tordenex_order_a4", 0, 0)]
+        [InlineData("print_tordenex_order_x80", 315, 300)]
+        [InlineData("print_tordenex_order_241x93", 949, 366)]
+        [InlineData("print_tordenex_order_241x140", 949, 551)]
+        [InlineData("print_tordenex_order_241x280", 949, 1102)]
+        public void OrderTypesettingGrowsWithTheRooms(string typesetting, int paperWidth, int paperHeight)
+        {
+            JObject args = JObject.Parse("{hotel_name:'Hotel',guest_name:'Li',areacode:'+86',mobile:'13800000000',certificate_no:'110101',order_price:'200',discount_price:'0',"
+                + "other_receive:'0',other_uncollecte:'0',remark:'r',tips1:'t1',tips2:'t2',paid:[{type:'0',name:'Cash',pay:'200'}],other_paid:[],refund:[{type:'3',name:'Cash',pay:'50'}],"
+                + "rooms:[{name:'101',start_date:'2026-12-14',end_date:'2026-12-15',days:'1',price:'100'}]}");
+            using (Bitmap page = new Bitmap(1000, 1000))
+            using (Graphics g = Graphics.FromImage(page))
+            {
+                g.PageUnit = GraphicsUnit.Document;
+                System.Func<int> draw = () =>
+                {
+                    if (paperWidth == 0)
+                    {
+                        var t = (PrintTypesetting_Handler)System.Delegate.CreateDelegate(typeof(PrintTypesetting_Handler), MessageProcess.Instance, typesetting);
+                        int prepared = t(g, args, true);
+                        Assert.Equal(prepared, t(g, args, false));
+                        return prepared;
+                    }
+                    PageSettings pageSetting = new PrintDocument().DefaultPageSettings;
+                    pageSetting.PaperSize = new PaperSize("Custum", paperWidth, paperHeight);
+                    var ext = (PrintTypesettingExt_Handler)System.Delegate.CreateDelegate(typeof(PrintTypesettingExt_Handler), MessageProcess.Instance, typesetting);
+                    return ext(pageSetting, g, args, false);
+                };
+                int oneRoom = draw();
+                ((JArray)args["rooms"]).Add(args["rooms"][0].DeepClone());
+                Assert.True(draw() > oneRoom);
             }
         }
 
