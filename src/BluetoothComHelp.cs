@@ -169,12 +169,16 @@ namespace client_tordenex
                 Common.Debug("UnauthorizedAccessException");
                 // Access denied on open is recorded for IsComOccupied.
                 this._serialPortOccupied = true;
+                this._comDevice.Dispose();
+                this._comDevice = null;
                 return false;
             }
             catch (Exception ex)
             {
                 Common.Debug(string.Format("SerialPort \"{0}\" open failure", portName));
                 Common.Debug(ex.ToString());
+                this._comDevice.Dispose();
+                this._comDevice = null;
                 return false;
             }
 
@@ -611,6 +615,9 @@ namespace client_tordenex
             {
                 Common.Debug("Exception：send data");
                 this.CloseCom();
+                // The waiting caller ends at once, as a failure.
+                this._resultStatus = 1;
+                this._mre.Set();
             }
         }
         byte[] getPackage(int count, int index, byte[] data)
@@ -822,7 +829,8 @@ namespace client_tordenex
             _receiveData.Length = 0;
             Common.Debug("GetCardString but not sleep");
 
-            if (_resultStatus == 0)
+            // A successful command reply instead of a data package carries no card data.
+            if (_resultStatus == 0 && checkDataPackage(_conbineMsg) == 0)
             {
                 byte[] bytes = Encoding.GetEncoding("iso-8859-1").GetBytes(_conbineMsg);
                 // The payload follows the length byte at offset 3, e.g. a length of 16 gives 32
@@ -854,7 +862,8 @@ namespace client_tordenex
             _receiveData.Length = 0;
             Thread.Sleep(100); //避免数据同时返回数据粘接
 
-            if (_resultStatus == 0)
+            // A successful command reply instead of a data package carries no record data.
+            if (_resultStatus == 0 && checkRecordDataPackage(_conbineMsg) == 0)
             {
                 byte[] bytes = Encoding.GetEncoding("iso-8859-1").GetBytes(_conbineMsg);
                 // Payload size is the length byte times 10, as in checkRecordDataPackage.

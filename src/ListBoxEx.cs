@@ -16,7 +16,7 @@ namespace client_tordenex
 
         public string SelectedArea
         {
-            get { return _selected_area; }
+            get { return SelectedIndex >= 0 && _area_items != null && SelectedIndex < _area_items.Length ? _area_items[SelectedIndex] : _selected_area; }
         }
 
         public ListBoxEx()
@@ -38,32 +38,35 @@ namespace client_tordenex
 
             if ((e.State & DrawItemState.Selected) == DrawItemState.Selected)
             {
-                // SelectedArea changes only when a selected row is painted, so it lags until the
-                // next redraw and keeps its old value when nothing is selected.
+                // SelectedArea follows the selected row; the last painted one is kept for when
+                // nothing is selected.
                 _selected_area = _area_items[e.Index];
             }
 
             Graphics g = e.Graphics;
             if ((e.State & DrawItemState.Selected) == DrawItemState.Selected)
             {
-                g.FillRectangle(new SolidBrush(Color.FromArgb(114, 178, 42)), e.Bounds);
+                using SolidBrush back = new SolidBrush(Color.FromArgb(114, 178, 42));
+                g.FillRectangle(back, e.Bounds);
             }
             else
             {
-                g.FillRectangle(new SolidBrush(Color.White), e.Bounds);
+                g.FillRectangle(Brushes.White, e.Bounds);
             }
 
-            StringFormat stringFormat = new StringFormat();
+            using StringFormat stringFormat = new StringFormat();
             stringFormat.LineAlignment = StringAlignment.Center;
-            StringFormat stringFormat2 = new StringFormat();
+            using StringFormat stringFormat2 = new StringFormat();
             stringFormat2.LineAlignment = StringAlignment.Center;
             // Far alignment right-aligns the area label in the same bounds, while the item text
             // stays at the left.
             stringFormat2.Alignment = StringAlignment.Far;
             // Draw the current item text based on the current Font
             // and the custom brush settings.
-            g.DrawString(Items[e.Index].ToString(), new Font("微软雅黑", 9), new SolidBrush(Color.FromArgb(102, 102, 102)), e.Bounds, stringFormat);
-            g.DrawString(_area_items[e.Index], new Font("微软雅黑", 9), new SolidBrush(Color.FromArgb(102, 102, 102)), e.Bounds, stringFormat2);
+            using Font font = new Font("微软雅黑", 9);
+            using SolidBrush brush = new SolidBrush(Color.FromArgb(102, 102, 102));
+            g.DrawString(Items[e.Index].ToString(), font, brush, e.Bounds, stringFormat);
+            g.DrawString(_area_items[e.Index], font, brush, e.Bounds, stringFormat2);
         }
     }
 }

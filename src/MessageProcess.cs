@@ -2443,7 +2443,7 @@ namespace client_tordenex
                 g.DrawString((string)args["hotel_name"], font1, Brushes.Black, new Rectangle(0, init_height, width, height), center);
             init_height += height;
 
-            Bitmap qrcode = get_qrcode((string)args["card_data"]);
+            using Bitmap qrcode = get_qrcode((string)args["card_data"]);
             if (!is_prepare)
             {
                 int picX = (width - 252) / 2;
@@ -2526,7 +2526,7 @@ namespace client_tordenex
                 g.DrawString((string)args["hotel_name"], font1, Brushes.Black, new Rectangle(0, init_height, width, height), center);
             init_height += height;
 
-            Bitmap qrcode = get_qrcode((string)args["card_data"]);
+            using Bitmap qrcode = get_qrcode((string)args["card_data"]);
             if (!is_prepare)
                 g.DrawImage(qrcode, new Rectangle(174, init_height, 252, 252), 0, 0, qrcode.Width, qrcode.Height, GraphicsUnit.Pixel);
             init_height += 270;
@@ -2580,7 +2580,7 @@ namespace client_tordenex
                 g.DrawString((string)args["hotel_name"], font1, Brushes.Black, new Rectangle(0, init_height, width, height), center);
             init_height += height;
 
-            Bitmap qrcode = get_qrcode((string)args["card_data"]);
+            using Bitmap qrcode = get_qrcode((string)args["card_data"]);
             if (!is_prepare)
                 g.DrawImage(qrcode, new Rectangle(174, init_height, 252, 252), 0, 0, qrcode.Width, qrcode.Height, GraphicsUnit.Pixel);
             init_height += 270;
@@ -3172,9 +3172,9 @@ namespace client_tordenex
                             string guestIdNo = (string)data["guestIdNo"];
                             try
                             {
-                                Stream picStream = ((HttpWebResponse)((HttpWebRequest)HttpWebRequest.Create(guestPic)).GetResponse()).GetResponseStream();
+                                using Stream picStream = ((HttpWebResponse)((HttpWebRequest)HttpWebRequest.Create(guestPic)).GetResponse()).GetResponseStream();
 
-                                MemoryStream memoryStream = new MemoryStream();
+                                using MemoryStream memoryStream = new MemoryStream();
                                 byte[] picBuffer = new byte[1024];
                                 int i;
                                 while ((i = picStream.Read(picBuffer, 0, picBuffer.Length)) > 0)
@@ -3213,7 +3213,7 @@ namespace client_tordenex
                                     throw new ArgumentException("Invalid guestIdNo: " + guestIdNo);
                                 }
 
-                                Stream outStream = new FileStream(picFile, FileMode.Create);
+                                using Stream outStream = new FileStream(picFile, FileMode.Create);
                                 memoryStream.Seek(0, SeekOrigin.Begin);
                                 while ((i = memoryStream.Read(picBuffer, 0, picBuffer.Length)) > 0)
                                 {
@@ -3252,7 +3252,7 @@ namespace client_tordenex
                                 bool isExist = false;
                                 string dbPath = rel + "police.dat";
 
-                                SQLiteConnection _conn = new SQLiteConnection(string.Format("Data Source={0};Version=3;", dbPath));
+                                using SQLiteConnection _conn = new SQLiteConnection(string.Format("Data Source={0};Version=3;", dbPath));
                                 _conn.Open();
                                 SQLiteCommand sqlCommand = new SQLiteCommand(_conn);
 
@@ -3595,7 +3595,7 @@ namespace client_tordenex
             var size = renderer.SizeCalculator.GetSize(qc.Matrix.Width);
 
             Bitmap img = new Bitmap(size.CodeWidth, size.CodeWidth);
-            Graphics gt = Graphics.FromImage(img);
+            using Graphics gt = Graphics.FromImage(img);
 
             renderer.Draw(gt, qc.Matrix, new Point(0, 0));
 

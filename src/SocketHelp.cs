@@ -25,6 +25,7 @@ namespace client_tordenex
         private ManualResetEvent _mre;
 
         private StringBuilder _receive_data;
+        private Decoder _receive_decoder;
 
         public event SocketError_Handler OnError;
         public event LoginSuccess_Handler OnLoginSuccess;
@@ -41,6 +42,8 @@ namespace client_tordenex
             _mre = new ManualResetEvent(false);
 
             _receive_data = new StringBuilder("");
+            //UTF-8 字符可能被拆在两次接收之间，解码器保留未完成的字节
+            _receive_decoder = Encoding.UTF8.GetDecoder();
 
             _beat = new System.Timers.Timer();//实例化Timer类，作为心跳定时器；   
             _beat.Interval = 60000;//60S
@@ -169,11 +172,17 @@ namespace client_tordenex
                     if (ret == 0)
                     {
                         Common.LogWrite("receive error: connection closed", true);
-                        Shutdown();
-                        SetError(SocketError.ReceiveError);
+                        //退出登录已关闭连接，不是错误
+                        if (_receive_status)
+                        {
+                            Shutdown();
+                            SetError(SocketError.ReceiveError);
+                        }
                         break;
                     }
-                    string str = Encoding.UTF8.GetString(data, 0, ret);
+                    char[] chars = new char[_receive_decoder.GetCharCount(data, 0, ret)];
+                    _receive_decoder.GetChars(data, 0, ret, chars, 0);
+                    string str = new string(chars);
 
                     _receive_data.Append(str);
                     string[] message = Regex.Split(_receive_data.ToString(), "\r\n");
@@ -193,8 +202,11 @@ namespace client_tordenex
                     Common.LogWrite("receive error:" + e.ToString(), true);
 
                     Common.Debug(e.ToString());
-                    Shutdown();
-                    SetError(SocketError.ReceiveError);
+                    if (_receive_status)
+                    {
+                        Shutdown();
+                        SetError(SocketError.ReceiveError);
+                    }
                     break;
                 }
             }
@@ -350,8 +362,10 @@ namespace client_tordenex
                 return;
             }
 
-            //接收
+            //接收：丢弃上次连接留下的半条消息
             _mre.Reset();
+            _receive_data.Clear();
+            _receive_decoder.Reset();
             _receive_status = true;
             th = new Thread(Receive) { IsBackground = true };
             th.Start();

@@ -3,6 +3,9 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using uclbrt;
@@ -135,6 +138,21 @@ namespace client_tordenex.Tests
             Assert.Equal(2, _client.Run("no_such_job", "{}"));
             Assert.Equal(2, _client.Run("read_idcard", "[]"));
             Assert.Equal(1, _client.Run("police_init", "{webId:'p3',policeAreaName:'hz01'}"));
+        }
+
+        [Fact]
+        public void ACommandSplitInsideACharacterArrivesWhole()
+        {
+            _client.EnsureLoggedIn();
+            long last = Convert.ToInt64(ClientFixture.Query("select ifnull(max(id), 0) from msg"));
+            byte[] line = Encoding.UTF8.GetBytes("{\"cmd\":\"no_such_job\",\"args\":{\"name\":\"张三\"}}\r\n");
+            NetworkStream stream = (NetworkStream)typeof(CloudServer.CloudServer).GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_client.Server);
+            int half = Array.IndexOf(line, (byte)0xE5) + 1;
+            stream.Write(line, 0, half);
+            Thread.Sleep(300);
+            stream.Write(line, half, line.Length - half);
+            ClientFixture.WaitFor(() => Convert.ToInt64(ClientFixture.Query("select count(*) from msg where id > " + last)) > 0);
+            Assert.Contains("张三", (string)ClientFixture.Query("select args from msg where id > " + last));
         }
 
         [Fact]

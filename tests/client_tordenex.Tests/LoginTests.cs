@@ -45,9 +45,17 @@ namespace client_tordenex.Tests
             _client.Logout();
             Assert.Equal(Lang.GetString("status_not_logged"), _client.Status);
 
+            // An account chosen and logged in with before the list repaints gives its own area's token.
+            Config config = Common.LoadConfig();
+            config.Accounts.Insert(0, new UserAccount { Area = "hz02", UserName = "demo", Token = "other" });
+            ShowSavedAccounts(config);
             SelectAccount(0);
-            _client.Ui(() => _client.Field<TextBox>("txt_password").Text = "");
-            _client.Ui(() => _client.Field<Button>("btn_login").PerformClick());
+            _client.Ui(() =>
+            {
+                _client.Field<ListBoxEx>("list_accounts").SelectedIndex = 1;
+                _client.Field<TextBox>("txt_password").Text = "";
+                _client.Field<Button>("btn_login").PerformClick();
+            });
             Assert.Contains("\"token\":\"" + saved.Token + "\"", _client.Next("login_token"));
             _client.WaitStatus(string.Format(Lang.GetString("status_logged"), "demo"));
             _client.Logout();

@@ -37,6 +37,19 @@ namespace client_tordenex.Tests
             }
         }
 
+        // An encoder that answers a read with a successful command reply instead of the card's data.
+        private class NoDataEncoder : SerialEncoder.SerialEncoder
+        {
+            public NoDataEncoder(string encoder) : base(Port, false, new[] { encoder })
+            {
+            }
+
+            protected override void Answer(string text)
+            {
+                base.Answer(text[0] == '\u00FA' ? "\u00BB\u00DD\u0020\u000E\0\0\0\0\u0001\0" + (char)(0xBB ^ 0xDD ^ 0x20 ^ 0x0E ^ 0x01) : text);
+            }
+        }
+
         private static SerialEncoder.SerialEncoder Start(SerialEncoder.SerialEncoder encoder)
         {
             encoder.Start();
@@ -73,6 +86,18 @@ namespace client_tordenex.Tests
                 Assert.Equal(1, _client.Run("clear_btcard", "{mac:'A1B2C3D4E5F6',deviceCommand:'03'}"));
                 Assert.Equal(new byte[13], encoder.Cards[0]);
                 Assert.Equal(Lang.GetString("clear_card_success") + " ", _client.Info);
+            }
+            finally
+            {
+                encoder.Stop();
+            }
+
+            // A read that finds no card data succeeds with empty data.
+            encoder = Start(new NoDataEncoder("3A0B0C0D0E0F=0102"));
+            try
+            {
+                Assert.Equal(1, _client.Run("read_btcard", "{webId:'r3',isCancel:false,mac:'3A0B0C0D0E0F',deviceCommand:'01',verifyReadCmd:'04'}"));
+                Assert.Equal("", (string)Report("report_read_card")["cardData"]);
             }
             finally
             {
