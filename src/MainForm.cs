@@ -60,7 +60,7 @@ namespace client_tordenex
             UserAccount[] accounts = LoadConfig().Accounts.ToArray();
             list_accounts.Items.Clear();
             list_accounts.AreaItems = accounts.Select(a => a.Area).ToArray();
-            list_accounts.Items.AddRange(accounts.Select(a => (object)a.UserName).ToArray());
+            list_accounts.Items.AddRange(accounts.Select(a => a.UserName).ToArray());
         }
 
         private void list_accounts_SelectedIndexChanged(object sender, EventArgs e)

@@ -471,7 +471,7 @@ namespace client_tordenex
 
             Font font1 = new Font("微软雅黑", 8, FontStyle.Bold);
             Font font2 = new Font("微软雅黑", 6.5f, FontStyle.Regular);
-            Pen pen = new Pen(Brushes.Black, (float)0.5);
+            Pen pen = new Pen(Brushes.Black, 0.5f);
             pen.DashStyle = DashStyle.Custom;
             pen.DashPattern = new[] { 4.0F, 4.0F };
 
@@ -1008,7 +1008,7 @@ namespace client_tordenex
 
             }
             Common.Debug(startY.ToString());
-            return (int)startY;
+            return startY;
         }
 
 
@@ -1045,17 +1045,17 @@ namespace client_tordenex
             init_height += height + 112;
 
             if (!is_prepare)
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_userinfo"), font2, txt_color1, (float)200, (float)init_height, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_userinfo"), font2, txt_color1, 200, init_height, near_left);
             init_height += 108;
 
             if (!is_prepare)
             {
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_guestname"), font3, txt_color2, (float)200, (float)init_height, near_left);
-                g.DrawString((string)args["guest_name"], font3, txt_color1, int.Parse(Lang.GetString("print_tordenex_order_a4_localtion_guestname")), (float)init_height, near_left);
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_mobile"), font3, txt_color2, int.Parse(Lang.GetString("print_tordenex_order_a4_localtion_mobile")), (float)init_height, near_left);
-                g.DrawString((string)args["areacode"] + " " + (string)args["mobile"], font3, txt_color1, 1030, (float)init_height, near_left);
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_certificate_no"), font3, txt_color2, int.Parse(Lang.GetString("print_tordenex_order_a4_localtion_certificate_no")), (float)init_height, near_left);
-                g.DrawString((string)args["certificate_no"], font3, txt_color1, 1830, (float)init_height, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_guestname"), font3, txt_color2, 200, init_height, near_left);
+                g.DrawString((string)args["guest_name"], font3, txt_color1, int.Parse(Lang.GetString("print_tordenex_order_a4_localtion_guestname")), init_height, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_mobile"), font3, txt_color2, int.Parse(Lang.GetString("print_tordenex_order_a4_localtion_mobile")), init_height, near_left);
+                g.DrawString((string)args["areacode"] + " " + (string)args["mobile"], font3, txt_color1, 1030, init_height, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_certificate_no"), font3, txt_color2, int.Parse(Lang.GetString("print_tordenex_order_a4_localtion_certificate_no")), init_height, near_left);
+                g.DrawString((string)args["certificate_no"], font3, txt_color1, 1830, init_height, near_left);
             }
             init_height += 135;
 
@@ -1064,7 +1064,7 @@ namespace client_tordenex
             init_height += 86;
 
             if (!is_prepare)
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_orderinfo"), font2, txt_color1, (float)200, (float)init_height, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_orderinfo"), font2, txt_color1, 200, init_height, near_left);
             init_height += 108;
 
             height = 112;
@@ -1107,11 +1107,11 @@ namespace client_tordenex
 
             if (!is_prepare)
             {
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_orderprice"), font3, txt_color2, (float)200, (float)init_height, near_left);
-                g.DrawString((string)args["order_price"], font3, txt_color1, int.Parse(Lang.GetString("print_tordenex_order_a4_localtion_orderprice")), (float)init_height, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_orderprice"), font3, txt_color2, 200, init_height, near_left);
+                g.DrawString((string)args["order_price"], font3, txt_color1, int.Parse(Lang.GetString("print_tordenex_order_a4_localtion_orderprice")), init_height, near_left);
 
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_vipprice"), font3, txt_color2, 800, (float)init_height, near_left);
-                g.DrawString((string)args["discount_price"], font3, txt_color1, int.Parse(Lang.GetString("print_tordenex_order_a4_localtion_vipprice")), (float)init_height, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_vipprice"), font3, txt_color2, 800, init_height, near_left);
+                g.DrawString((string)args["discount_price"], font3, txt_color1, int.Parse(Lang.GetString("print_tordenex_order_a4_localtion_vipprice")), init_height, near_left);
             }
             init_height += 125;
 
@@ -1122,7 +1122,7 @@ namespace client_tordenex
             if (((JArray)args["paid"]).Count > 0)
             {
                 if (!is_prepare)
-                    g.DrawString(Lang.GetString("print_tordenex_order_a4_receiveinfo"), font2, txt_color1, (float)200, (float)init_height, near_left);
+                    g.DrawString(Lang.GetString("print_tordenex_order_a4_receiveinfo"), font2, txt_color1, 200, init_height, near_left);
                 init_height += 108;
                 height = 86;
 
@@ -1161,11 +1161,11 @@ namespace client_tordenex
 
                 if (!is_prepare)
                 {
-                    g.DrawString(String.Format(Lang.GetString("print_tordenex_order_a4_received_money"), pay), font3, txt_color2, (float)200, (float)init_height, near_left);
-                    g.DrawString(String.Format("{0:N2}", pay), font3, txt_color1, (float)430, (float)init_height, near_left);
+                    g.DrawString(String.Format(Lang.GetString("print_tordenex_order_a4_received_money"), pay), font3, txt_color2, 200, init_height, near_left);
+                    g.DrawString(String.Format("{0:N2}", pay), font3, txt_color1, 430, init_height, near_left);
 
-                    g.DrawString(String.Format(Lang.GetString("print_tordenex_order_a4_received_deposit"), collect), font3, txt_color2, (float)1240, (float)init_height, near_left);
-                    g.DrawString(String.Format("{0:N2}", collect), font3, txt_color1, (float)1470, (float)init_height, near_left);
+                    g.DrawString(String.Format(Lang.GetString("print_tordenex_order_a4_received_deposit"), collect), font3, txt_color2, 1240, init_height, near_left);
+                    g.DrawString(String.Format("{0:N2}", collect), font3, txt_color1, 1470, init_height, near_left);
                 }
 
                 init_height += (pay_height > collect_height) ? pay_height + 50 : collect_height + 50;
@@ -1178,7 +1178,7 @@ namespace client_tordenex
             if (((JArray)args["refund"]).Count > 0)
             {
                 if (!is_prepare)
-                    g.DrawString(Lang.GetString("print_tordenex_order_a4_refundinfo"), font2, txt_color1, (float)200, (float)init_height, near_left);
+                    g.DrawString(Lang.GetString("print_tordenex_order_a4_refundinfo"), font2, txt_color1, 200, init_height, near_left);
                 init_height += 108;
                 height = 86;
 
@@ -1217,11 +1217,11 @@ namespace client_tordenex
 
                 if (!is_prepare)
                 {
-                    g.DrawString(String.Format(Lang.GetString("print_tordenex_order_a4_refund_money"), refundPay), font3, txt_color2, (float)200, (float)init_height, near_left);
-                    g.DrawString(String.Format("{0:N2}", refundPay), font3, txt_color1, (float)430, (float)init_height, near_left);
+                    g.DrawString(String.Format(Lang.GetString("print_tordenex_order_a4_refund_money"), refundPay), font3, txt_color2, 200, init_height, near_left);
+                    g.DrawString(String.Format("{0:N2}", refundPay), font3, txt_color1, 430, init_height, near_left);
 
-                    g.DrawString(String.Format(Lang.GetString("print_tordenex_order_a4_refund_deposit"), refundCollect), font3, txt_color2, (float)1240, (float)init_height, near_left);
-                    g.DrawString(String.Format("{0:N2}", refundCollect), font3, txt_color1, (float)1470, (float)init_height, near_left);
+                    g.DrawString(String.Format(Lang.GetString("print_tordenex_order_a4_refund_deposit"), refundCollect), font3, txt_color2, 1240, init_height, near_left);
+                    g.DrawString(String.Format("{0:N2}", refundCollect), font3, txt_color1, 1470, init_height, near_left);
                 }
 
 
@@ -1233,7 +1233,7 @@ namespace client_tordenex
             }
 
             if (!is_prepare)
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_remark"), font2, txt_color1, (float)200, (float)init_height, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_remark"), font2, txt_color1, 200, init_height, near_left);
 
             int remarkStart = int.Parse(Lang.GetString("print_tordenex_order_a4_localtion_remark"));
             SizeF mSize = new SizeF(width - remarkStart - 200, width);
@@ -1245,15 +1245,15 @@ namespace client_tordenex
             init_height += 86;
 
             if (!is_prepare)
-                g.DrawString((string)args["tips1"], font3, txt_color1, (float)200, (float)init_height, near_left);
+                g.DrawString((string)args["tips1"], font3, txt_color1, 200, init_height, near_left);
             init_height += 108;
 
             if (!is_prepare)
-                g.DrawString((string)args["tips2"], font3, txt_color1, (float)200, (float)init_height, near_left);
+                g.DrawString((string)args["tips2"], font3, txt_color1, 200, init_height, near_left);
             init_height += 300;
 
             if (!is_prepare)
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_signature"), font3, txt_color1, (float)1400, (float)init_height, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_signature"), font3, txt_color1, 1400, init_height, near_left);
 
             if (!is_prepare && init_height < 3150)
                 g.DrawString(Lang.GetString("print_tordenex_order_a4_print_time") + DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"),
@@ -1366,7 +1366,7 @@ namespace client_tordenex
             startY += 26;
 
             if (!is_prepare)
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_orderinfo"), font2, txt_color1, (float)s_left, (float)startY, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_orderinfo"), font2, txt_color1, s_left, startY, near_left);
             startY += 80;
 
             height = 75;
@@ -1456,7 +1456,7 @@ namespace client_tordenex
             if (((JArray)args["paid"]).Count > 0)
             {
                 if (!is_prepare)
-                    g.DrawString(Lang.GetString("print_tordenex_order_a4_receiveinfo"), font2, txt_color1, (float)s_left, (float)startY, near_left);
+                    g.DrawString(Lang.GetString("print_tordenex_order_a4_receiveinfo"), font2, txt_color1, s_left, startY, near_left);
                 startY += 68;
                 height = 56;
 
@@ -1539,7 +1539,7 @@ namespace client_tordenex
             if (((JArray)args["refund"]).Count > 0)
             {
                 if (!is_prepare)
-                    g.DrawString(Lang.GetString("print_tordenex_order_a4_refundinfo"), font2, txt_color1, (float)s_left, (float)startY, near_left);
+                    g.DrawString(Lang.GetString("print_tordenex_order_a4_refundinfo"), font2, txt_color1, s_left, startY, near_left);
                 startY += 68;
                 height = 56;
 
@@ -1600,7 +1600,7 @@ namespace client_tordenex
 
             if (!is_prepare)
             {
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_remark"), font2, txt_color1, (float)s_left, (float)startY, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_remark"), font2, txt_color1, s_left, startY, near_left);
                 PointF pointF = new PointF(s_left, startY);
                 SizeF sizeF = g.MeasureString(Lang.GetString("print_tordenex_order_a4_remark"), font2, pointF, near_left);
                 String remark = (string)args["remark"];
@@ -1617,7 +1617,7 @@ namespace client_tordenex
                 {
                     signatureStartY = startY + (int)rect.Height + 20;
                 }
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_signature"), font2, txt_color1, (float)signatureStartX, (float)signatureStartY, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_signature"), font2, txt_color1, signatureStartX, signatureStartY, near_left);
 
                 if (sizeF.Height > rect.Height)
                 {
@@ -1631,18 +1631,18 @@ namespace client_tordenex
                 if (!String.IsNullOrEmpty(((string)args["tips1"])))
                 {
                     startY += 20;
-                    g.DrawString((string)args["tips1"], font2, txt_color1, (float)s_left, (float)startY, near_left);
+                    g.DrawString((string)args["tips1"], font2, txt_color1, s_left, startY, near_left);
                     startY += 75;
                 }
 
                 if (!String.IsNullOrEmpty(((string)args["tips2"])))
                 {
-                    g.DrawString((string)args["tips2"], font2, txt_color1, (float)s_left, (float)startY, near_left);
+                    g.DrawString((string)args["tips2"], font2, txt_color1, s_left, startY, near_left);
                     startY += 75;
                 }
             }
             Common.Debug(startY.ToString());
-            return (int)startY;
+            return startY;
         }
 
         public int print_tordenex_order_241x140(PageSettings pageSetting, Graphics g, JObject args, bool is_prepare)
@@ -1719,7 +1719,7 @@ namespace client_tordenex
             startY += height + 52;
 
             if (!is_prepare)
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_userinfo"), font2, txt_color1, (float)s_left, (float)startY, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_userinfo"), font2, txt_color1, s_left, startY, near_left);
 
             startY += 90;
 
@@ -1750,7 +1750,7 @@ namespace client_tordenex
             startY += 46;
 
             if (!is_prepare)
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_orderinfo"), font2, txt_color1, (float)s_left, (float)startY, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_orderinfo"), font2, txt_color1, s_left, startY, near_left);
             startY += 108;
 
             height = 85;
@@ -1841,7 +1841,7 @@ namespace client_tordenex
             if (((JArray)args["paid"]).Count > 0)
             {
                 if (!is_prepare)
-                    g.DrawString(Lang.GetString("print_tordenex_order_a4_receiveinfo"), font2, txt_color1, (float)s_left, (float)startY, near_left);
+                    g.DrawString(Lang.GetString("print_tordenex_order_a4_receiveinfo"), font2, txt_color1, s_left, startY, near_left);
                 startY += 98;
                 height = 56;
 
@@ -1921,7 +1921,7 @@ namespace client_tordenex
             if (((JArray)args["refund"]).Count > 0)
             {
                 if (!is_prepare)
-                    g.DrawString(Lang.GetString("print_tordenex_order_a4_refundinfo"), font2, txt_color1, (float)s_left, (float)startY, near_left);
+                    g.DrawString(Lang.GetString("print_tordenex_order_a4_refundinfo"), font2, txt_color1, s_left, startY, near_left);
                 startY += 108;
                 height = 56;
 
@@ -1985,7 +1985,7 @@ namespace client_tordenex
 
             if (!is_prepare)
             {
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_remark"), font2, txt_color1, (float)s_left, (float)startY, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_remark"), font2, txt_color1, s_left, startY, near_left);
                 PointF pointF = new PointF(s_left, startY);
                 SizeF sizeF = g.MeasureString(Lang.GetString("print_tordenex_order_a4_remark"), font2, pointF, near_left);
                 String remark = (string)args["remark"];
@@ -2002,7 +2002,7 @@ namespace client_tordenex
                 {
                     signatureStartY = startY + (int)rect.Height + 40;
                 }
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_signature"), font2, txt_color1, (float)signatureStartX, (float)signatureStartY, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_signature"), font2, txt_color1, signatureStartX, signatureStartY, near_left);
 
                 if (sizeF.Height > rect.Height)
                 {
@@ -2016,19 +2016,19 @@ namespace client_tordenex
                 if (!String.IsNullOrEmpty(((string)args["tips1"])))
                 {
                     startY += 30;
-                    g.DrawString((string)args["tips1"], font2, txt_color1, (float)s_left, (float)startY, near_left);
+                    g.DrawString((string)args["tips1"], font2, txt_color1, s_left, startY, near_left);
                     startY += 75;
                 }
 
                 if (!String.IsNullOrEmpty(((string)args["tips2"])))
                 {
-                    g.DrawString((string)args["tips2"], font2, txt_color1, (float)s_left, (float)startY, near_left);
+                    g.DrawString((string)args["tips2"], font2, txt_color1, s_left, startY, near_left);
                     startY += 75;
                 }
             }
 
             Common.Debug(startY.ToString());
-            return (int)startY;
+            return startY;
         }
 
         public int print_tordenex_order_241x280(PageSettings pageSetting, Graphics g, JObject args, bool is_prepare)
@@ -2103,7 +2103,7 @@ namespace client_tordenex
             startY += height + 62;
 
             if (!is_prepare)
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_userinfo"), font2, txt_color1, (float)s_left, (float)startY, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_userinfo"), font2, txt_color1, s_left, startY, near_left);
             startY += 108;
 
             if (!is_prepare)
@@ -2133,7 +2133,7 @@ namespace client_tordenex
             startY += 86;
 
             if (!is_prepare)
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_orderinfo"), font2, txt_color1, (float)s_left, (float)startY, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_orderinfo"), font2, txt_color1, s_left, startY, near_left);
             startY += 108;
 
             height = 112;
@@ -2224,7 +2224,7 @@ namespace client_tordenex
             if (((JArray)args["paid"]).Count > 0)
             {
                 if (!is_prepare)
-                    g.DrawString(Lang.GetString("print_tordenex_order_a4_receiveinfo"), font2, txt_color1, (float)s_left, (float)startY, near_left);
+                    g.DrawString(Lang.GetString("print_tordenex_order_a4_receiveinfo"), font2, txt_color1, s_left, startY, near_left);
                 startY += 108;
                 height = 86;
 
@@ -2305,7 +2305,7 @@ namespace client_tordenex
             if (((JArray)args["refund"]).Count > 0)
             {
                 if (!is_prepare)
-                    g.DrawString(Lang.GetString("print_tordenex_order_a4_refundinfo"), font2, txt_color1, (float)s_left, (float)startY, near_left);
+                    g.DrawString(Lang.GetString("print_tordenex_order_a4_refundinfo"), font2, txt_color1, s_left, startY, near_left);
                 startY += 108;
                 height = 86;
 
@@ -2369,7 +2369,7 @@ namespace client_tordenex
 
             if (!is_prepare)
             {
-                g.DrawString(Lang.GetString("print_tordenex_order_a4_remark"), font2, txt_color1, (float)s_left, (float)startY, near_left);
+                g.DrawString(Lang.GetString("print_tordenex_order_a4_remark"), font2, txt_color1, s_left, startY, near_left);
                 PointF pointF = new PointF(s_left, startY);
                 SizeF sizeF = g.MeasureString(Lang.GetString("print_tordenex_order_a4_remark"), font2, pointF, near_left);
                 String remark = (string)args["remark"];
@@ -2388,13 +2388,13 @@ namespace client_tordenex
                 if (!String.IsNullOrEmpty(((string)args["tips1"])))
                 {
                     startY += 160;
-                    g.DrawString((string)args["tips1"], font2, txt_color1, (float)s_left, (float)startY, near_left);
+                    g.DrawString((string)args["tips1"], font2, txt_color1, s_left, startY, near_left);
                 }
 
                 if (!String.IsNullOrEmpty(((string)args["tips2"])))
                 {
                     startY += 120;
-                    g.DrawString((string)args["tips2"], font2, txt_color1, (float)s_left, (float)startY, near_left);
+                    g.DrawString((string)args["tips2"], font2, txt_color1, s_left, startY, near_left);
                 }
                 startY += 75;
             }
@@ -2407,14 +2407,14 @@ namespace client_tordenex
 
             if (!is_prepare)
                 g.DrawString(Lang.GetString("print_tordenex_order_a4_signature"), font3, txt_color1,
-                    (float)(int)(widthMax / 2 * 1.2), (float)startY, near_left);
+                    (int)(widthMax / 2 * 1.2), startY, near_left);
 
             if (!is_prepare && startY < heightMax)
                 g.DrawString(Lang.GetString("print_tordenex_order_a4_print_time") + DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"),
                     font3, txt_color2, new Rectangle(0, heightMax - 300, widthMax, 400), center);
 
             Common.Debug(startY.ToString());
-            return (int)startY;
+            return startY;
         }
         public int print_tordenex_qrcode(Graphics g, JObject args, bool is_prepare)
         {
@@ -3189,7 +3189,7 @@ namespace client_tordenex
                                 byte[] buffer = new byte[2];
                                 memoryStream.Read(buffer, 0, buffer.Length);
 
-                                int Label = (((int)buffer[0]) << 8) | (int)buffer[1];
+                                int Label = (buffer[0] << 8) | buffer[1];
                                 switch (Label)
                                 {
                                     case 0xffd8://JPG   
