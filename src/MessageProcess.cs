@@ -250,7 +250,7 @@ namespace client_tordenex
 
                 e.Graphics.PageUnit = GraphicsUnit.Document;
 
-                int h = t(e.Graphics, args, false);
+                t(e.Graphics, args, false);
             };
 
             if (args.Property("copies") != null)
@@ -304,9 +304,7 @@ namespace client_tordenex
             pd.PrintPage += delegate (object sender, PrintPageEventArgs e)
             {
                 setWebLang(args);
-                PageSettings pageSetting = e.PageSettings;
-                Graphics drawObj = e.Graphics;
-                t(pageSetting, drawObj, args, false);
+                t(e.PageSettings, e.Graphics, args, false);
             };
 
             if (args.Property("copies") != null)
@@ -411,9 +409,7 @@ namespace client_tordenex
             pd.PrintPage += delegate (object sender, PrintPageEventArgs e)
             {
                 setWebLang(args);
-                PageSettings pageSetting = e.PageSettings;
-                Graphics drawObj = e.Graphics;
-                int curHeight = t(pageSetting, drawObj, args, false);
+                int curHeight = t(e.PageSettings, e.Graphics, args, false);
                 int curCount = (int)Math.Floor(e.PageSettings.PrintableArea.Height * 3);
                 if (curHeight > curCount)
                 {
