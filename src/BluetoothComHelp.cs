@@ -637,13 +637,13 @@ namespace client_tordenex
 
             // XOR of all bytes from the first header byte through the payload. The loop also
             // touches the last slot, which is still zero, so that changes nothing.
-            byte start = package[0];
+            byte checksum = package[0];
             for (int i = 1; i < datalength + 6; i++)
             {
-                start ^= package[i];
+                checksum ^= package[i];
             }
 
-            package[5 + datalength] = start;
+            package[5 + datalength] = checksum;
             return package;
         }
 
@@ -660,14 +660,14 @@ namespace client_tordenex
                 return 22;
             }
 
-            byte start = _data[0];
+            byte checksum = _data[0];
             for (int i = 1; i < datalength - 3; i++)
             {
-                start ^= _data[i];
+                checksum ^= _data[i];
             }
             // The checksum sits three bytes from the end because the collected message ends with
             // the restored "\r\n". The XOR covers every byte before the checksum, header included.
-            if (start != _data[datalength - 3])
+            if (checksum != _data[datalength - 3])
             {
                 return 24;
             }
@@ -723,12 +723,12 @@ namespace client_tordenex
                 Common.Debug("Data length error");
                 return 23;
             }
-            byte start = _data[0];
+            byte checksum = _data[0];
             for (int i = 1; i < datalength - 3; i++)
             {
-                start ^= _data[i];
+                checksum ^= _data[i];
             }
-            if (start != _data[datalength - 3])
+            if (checksum != _data[datalength - 3])
             {
                 Common.Debug("Package check error");
                 return 24;
@@ -760,12 +760,12 @@ namespace client_tordenex
                 Common.Debug("Data length error");
                 return 23;
             }
-            byte start = _data[0];
+            byte checksum = _data[0];
             for (int i = 1; i < datalength - 3; i++)
             {
-                start ^= _data[i];
+                checksum ^= _data[i];
             }
-            if (start != _data[datalength - 3])
+            if (checksum != _data[datalength - 3])
             {
                 Common.Debug("Package check error");
                 return 24;

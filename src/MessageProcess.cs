@@ -671,9 +671,9 @@ namespace client_tordenex
 
             if (printActionNow == PrintAction.PrintToPreview)
             {
-                Pen redPen = new Pen(Color.LightGray);
-                redPen.DashStyle = DashStyle.Dot;
-                g.DrawRectangle(redPen, 0, 0, marginBounds.Width * 3, marginBounds.Height * 3);
+                Pen marginPen = new Pen(Color.LightGray);
+                marginPen.DashStyle = DashStyle.Dot;
+                g.DrawRectangle(marginPen, 0, 0, marginBounds.Width * 3, marginBounds.Height * 3);
             }
 
             int height = 70;
@@ -1320,9 +1320,9 @@ namespace client_tordenex
 
             if (printActionNow == PrintAction.PrintToPreview)
             {
-                Pen redPen = new Pen(Color.LightGray);
-                redPen.DashStyle = DashStyle.Dot;
-                g.DrawRectangle(redPen, 0, 0, marginBounds.Width * 3, marginBounds.Height * 3);
+                Pen marginPen = new Pen(Color.LightGray);
+                marginPen.DashStyle = DashStyle.Dot;
+                g.DrawRectangle(marginPen, 0, 0, marginBounds.Width * 3, marginBounds.Height * 3);
             }
 
             int height = 70;
@@ -1701,9 +1701,9 @@ namespace client_tordenex
 
             if (printActionNow == PrintAction.PrintToPreview)
             {
-                Pen redPen = new Pen(Color.LightGray);
-                redPen.DashStyle = DashStyle.Dot;
-                g.DrawRectangle(redPen, 0, 0, marginBounds.Width * 3, marginBounds.Height * 3);
+                Pen marginPen = new Pen(Color.LightGray);
+                marginPen.DashStyle = DashStyle.Dot;
+                g.DrawRectangle(marginPen, 0, 0, marginBounds.Width * 3, marginBounds.Height * 3);
             }
 
             int height = 90;
@@ -2088,9 +2088,9 @@ namespace client_tordenex
 
             if (printActionNow == PrintAction.PrintToPreview)
             {
-                Pen redPen = new Pen(Color.LightGray);
-                redPen.DashStyle = DashStyle.Dot;
-                g.DrawRectangle(redPen, 0, 0, marginBounds.Width * 3, marginBounds.Height * 3);
+                Pen marginPen = new Pen(Color.LightGray);
+                marginPen.DashStyle = DashStyle.Dot;
+                g.DrawRectangle(marginPen, 0, 0, marginBounds.Width * 3, marginBounds.Height * 3);
             }
 
             int height = 160;
