@@ -633,7 +633,6 @@ namespace client_tordenex
                 startX = 0;
 
             int startY = top_margin - (int)yAdd * 3;
-            int init_height = 0;
 
             int widthMax = (int)marginBounds.Width * 3;
 
@@ -1283,7 +1282,6 @@ namespace client_tordenex
 
             if (yAdd * 3 < top_margin)
                 startY += top_margin - (int)yAdd * 3;
-            int init_height = 0;
 
             int widthMax = (int)marginBounds.Width * 3;
 
@@ -1664,7 +1662,6 @@ namespace client_tordenex
 
             if (yAdd * 3 < top_margin)
                 startY += top_margin - (int)yAdd * 3;
-            int init_height = 0;
 
             int widthMax = (int)marginBounds.Width * 3;
 
@@ -2050,7 +2047,6 @@ namespace client_tordenex
 
             if (yAdd * 3 < top_margin)
                 startY += top_margin - (int)yAdd * 3;
-            int init_height = 0;
 
             int widthMax = (int)marginBounds.Width * 3;
             int heightMax = (int)Math.Floor(marginBounds.Height * 3);
